@@ -236,6 +236,16 @@ namespace BRIROVEL {
 			}
 			return bytes;
 		}
+		public byte[] decode_byte(byte[] data) {
+			if(data == null || data.Length <= 0)
+				return null;
+			int len = data.Length,i;
+			byte[] bytes = new byte [len];
+			for(i = 0;i < len;i++) {
+				bytes[i] = decode(data[i]);
+			}
+			return bytes;
+		}
 		public string decode_string(byte[] data) {
 			int len,i;
 			string str = "";
