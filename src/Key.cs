@@ -1026,7 +1026,7 @@ namespace BRIROVEL
             string[] lookat = l.GetSubKeyNames();
             int   distance = 99999;
             foreach (string look in lookat) {
-                if ((look.Length > origLen) && (origPath == look.Substring(0,origLen))) {
+                if ((look.Length > origLen) && (String.Compare(origPath, look.Substring(0,origLen), true) == 0)) {
                     int ver = cvtVersion(look.Substring(origLen));
                     int dist = _WantedProductVersion - ver;
                     if (dist < distance) {
@@ -1086,7 +1086,7 @@ namespace BRIROVEL
 
         [STAThread]
         static void Main(string[] args)
-        { init(null, "Multi-SWAC", "", "1.0", true);
+        { init(args.Length > 0 ? args[0] : null, "Multi-SWAC", "", "1.0", true);
           Deactivate();
           Activate("TST0001", "tester@mail.example", null);
           Deactivate();
