@@ -27,6 +27,7 @@ namespace BRIROVEL {
 			XmlTextReader reader = new XmlTextReader(s);
 			reader.XmlResolver = null;
 			DecodeXml(reader);
+			resp.Close();
 		}
 		private void DecodeXml(XmlReader reader) {
 			LabVal lb;
