@@ -661,7 +661,7 @@ namespace BRIROVEL
         }
         private static string server_deactivate() {
             KeyValues kv = null; string error;
-            string cmd = getLocal("key");
+            string cmd = getLocal("Key");
             if (cmd != null) cmd = cmd.Substring(cmd.Length -8);
 
             string url = baseQuerry("deactivate", getLocal("RegoID"), getLocal("Email")) +
@@ -686,7 +686,7 @@ namespace BRIROVEL
         }
         private static string server_check(string toServer) {
             KeyValues kv = null; string error;
-            string cmd = getLocal("key");
+            string cmd = getLocal("Key");
             if (cmd != null) cmd = cmd.Substring(cmd.Length -8);
             string url = baseQuerry("check", getLocal("RegoID"), getLocal("Email")) +
 		        "CRC=" + HttpUtility.UrlEncode(cmd) + "&" +
@@ -711,7 +711,7 @@ namespace BRIROVEL
         }
         private static string server_error(ErrorCode ecode, string error) {
             KeyValues kv = null; 
-            string cmd = getLocal("key");
+            string cmd = getLocal("Key");
             if (cmd != null) cmd = cmd.Substring(cmd.Length -8);
             string url = baseQuerry("error", getLocal("RegoID"), getLocal("Email")) +
 		        "CRC=" + HttpUtility.UrlEncode(cmd) + "&" +
