@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using BRIROVEL;
+using BRIROVEL.Stubs;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +18,11 @@ namespace BRIROVEL.Tests {
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return "http://127.0.0.1:" + port + "/keyserver";
+        }
+        // The key server's stand-in on a free loopback port; url is its key server URL.
+        static HttpListener Serve(out string url) {
+            url = ClosedUrl();
+            return KeyServer.Start(url.Substring(0, url.LastIndexOf('/') + 1));
         }
         // Each test gets registry state of its own through a product name of its own.
         static string NewProduct() { return "P" + Guid.NewGuid().ToString("N"); }
@@ -80,6 +86,79 @@ namespace BRIROVEL.Tests {
             Assert.Equal(ErrorCode.SERVER_CONNECTION_ISSUE, k._KeyCheck(null));
             Assert.Equal("TST0009", k._getLocal("RegoID"));
             Assert.Equal("a@b.example", k._getLocal("Email"));
+        }
+
+        [Fact]
+        public void RegoIDRequestIsRefused() {
+            string url;
+            using (Serve(out url)) {
+                iKey k = Init(NewProduct(), "1.0", url);
+                Assert.Equal("", k._getRegoID("a@b.example", "A Name", "123", "1 Street"));
+                Assert.Equal("Key server refuses newregoid for RegoID , CRC ", k._GetLastError());
+            }
+        }
+
+        [Fact]
+        public void MessagesAreRefusedEachAtOnce() {
+            string url;
+            using (Serve(out url)) {
+                iKey k = Init(NewProduct(), "1.0", url);
+                for (int i = 0; i < 3; i++) {
+                    Assert.Equal(ErrorCode.SERVER_REGOID_ERROR, k._sendMessage("hello", "a@b.example"));
+                    Assert.Equal("Key server refuses message for RegoID , CRC ", k._GetLastError());
+                }
+            }
+        }
+
+        [Fact]
+        public void ServerActivationIsRefusedOrFailsToConnect() {
+            string url;
+            iKey k;
+            using (Serve(out url)) {
+                k = Init(NewProduct(), "1.0", url);
+                Assert.Equal(ErrorCode.SERVER_ACTIVATE_ERROR, k._Activate("TST0001", "a@b.example", null));
+                Assert.Equal("Key server refuses activate for RegoID TST0001, CRC ", k._GetLastError());
+            }
+            k = Init(NewProduct());
+            Assert.Equal(ErrorCode.SERVER_CONNECTION_ISSUE, k._Activate("TST0001", "a@b.example", null));
+            Assert.Equal("Failed to connect to Key Server", k._GetLastError());
+        }
+
+        [Fact]
+        public void DeactivationSendsTheStoredKeysCrc() {
+            string url;
+            using (Serve(out url)) {
+                iKey k = Init(NewProduct(), "1.0", url);
+                Assert.Equal(ErrorCode.NO_KEY_LOCATED, k._Deactivate());
+                k._saveLocal("RegoID", "TST0001", true);
+                k._saveLocal("Email", "a@b.example", true);
+                k._saveLocal("Key", "0123456789ABCDEF", true);
+                Assert.Equal(ErrorCode.NO_KEY_LOCATED, k._Deactivate());
+                Assert.Equal("Key server refuses deactivate for RegoID TST0001, CRC 89ABCDEF", k._GetLastError());
+            }
+        }
+
+        [Fact]
+        public void ServerCheckIsRefused() {
+            string url;
+            using (Serve(out url)) {
+                iKey k = Init(NewProduct(), "1.0", url);
+                k._saveLocal("RegoID", "TST0001", true);
+                k._saveLocal("Email", "a@b.example", true);
+                Assert.Equal(ErrorCode.SERVER_ERROR, k._KeyCheck(null));
+                Assert.Equal("Key server refuses check for RegoID TST0001, CRC ", k._GetLastError());
+            }
+        }
+
+        [Fact]
+        public void FailedServerCheckIsFlaggedForTheNextCheck() {
+            iKey k = Init(NewProduct());
+            k._saveLocal("RegoID", "TST0001", true);
+            k._saveLocal("Email", "a@b.example", true);
+            Assert.Equal(ErrorCode.SERVER_CONNECTION_ISSUE, k._KeyCheck(null));
+            Assert.Equal(1, k._getLocalInt("serverfailed"));
+            Assert.Equal(ErrorCode.NO_KEY_LOCATED, k._KeyCheck(null));
+            Assert.Equal(0, k._getLocalInt("serverfailed"));
         }
 
         [Fact]
