@@ -222,7 +222,7 @@ namespace BRIROVEL {
 			int len = s.Length,i;
 			byte[] bytes = new byte [len];
 			for(i = 0;i < len;i++) {
-				bytes[i] = encode((byte)s[i]);
+				bytes[i] = encode(checked((byte)s[i]));
 			}
 			return bytes;
 		}

@@ -182,6 +182,7 @@ namespace BRIROVEL.Tests {
             Assert.NotEqual(plain, coded);
             e.reset();
             Assert.Equal(plain, e.decode_byte(coded));
+            Assert.Throws<OverflowException>(() => e.encode("\u0100"));
         }
 
         [Fact]
