@@ -536,7 +536,7 @@ namespace BRIROVEL
         private static string _LastError = null;
         private static ErrorCode _ErrorCode = ErrorCode.NO_ERROR;
         private static string baseQuerry(string cmd, string RegoID, string Email) {
-            String while1 = "cmd=" + HttpUtility.UrlEncode(cmd) + "&" +
+            String query = "cmd=" + HttpUtility.UrlEncode(cmd) + "&" +
                 "KeyVersion=" + HttpUtility.UrlEncode(cvtVersion(MyKeyVersion)) + "&" +
                 "RegoID=" + HttpUtility.UrlEncode(RegoID) + "&" +
                 "Email=" + HttpUtility.UrlEncode(Email) + "&" +
@@ -544,14 +544,14 @@ namespace BRIROVEL
                 "Mac=" + HttpUtility.UrlEncode(_WantedMAC) + "&" +
                 "kcount=" + getLocalInt("kCount") + "&";
             if ((_KeyServerProductCode != null) && (_KeyServerProductCode.Length > 0)) {
-                while1 +="RegName=" + HttpUtility.UrlEncode(_KeyServerProductCode) + "&" +
+                query +="RegName=" + HttpUtility.UrlEncode(_KeyServerProductCode) + "&" +
                          "ProductName=" + HttpUtility.UrlEncode(_ProductName) + "&" + 
                          "Version=" + HttpUtility.UrlEncode(cvtVersion(_WantedProductVersion)) + "&";
             } else {
-                while1 +="RegName=" + HttpUtility.UrlEncode(_ProductName) + "&" + 
+                query +="RegName=" + HttpUtility.UrlEncode(_ProductName) + "&" + 
                          "Version=" + HttpUtility.UrlEncode(cvtVersion(_WantedProductVersion)) + "&";
             }
-            return while1;
+            return query;
         }
         private static string server_rego(string email, string name, string phone, string address) {
             KeyValues kv = null; string error = "";
